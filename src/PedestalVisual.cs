@@ -30,7 +30,7 @@ internal static class PedestalVisual
         var child = new GameObject("FM_CarvedPedestal");
         child.transform.SetParent(root.transform, false);
         child.layer = root.layer;
-        var mesh = CustomVisual.LoadMesh("Frostmourne.Assets.Pedestal.obj", "stone", "carving", "glow");
+        var mesh = CustomVisual.LoadMesh("Frostmourne.Assets.Pedestal.obj", new[] { "stone", "carving", "glow" });
         var uvs = new Vector2[mesh.vertexCount];
         var coordinates = mesh.vertices;
         // Planar UVs built from position: x and z scaled by 2 with height added to v, so side

@@ -135,7 +135,7 @@ public sealed class Plugin : BaseUnityPlugin
     /// </summary>
     internal static bool IsSword(ItemDrop.ItemData item) => item != null && item.m_dropPrefab && item.m_dropPrefab.name == Sword;
     internal static void Log(string message) => Instance.Logger.LogInfo(message);
-    void OnDestroy() { harmony?.UnpatchSelf(); PrefabManager.OnVanillaPrefabsAvailable -= RegisterAssets; }
+    void OnDestroy() { harmony?.UnpatchAll(harmony.Id); PrefabManager.OnVanillaPrefabsAvailable -= RegisterAssets; }
 
 }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using Jotunn.Configs;
+using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 
