@@ -27,7 +27,6 @@ public sealed class ItemDrop : MonoBehaviour
     {
         public SharedData m_shared = new SharedData();
         public int m_stack = 1, m_quality = 1;
-        public bool m_equipped;
         public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         /// <summary>A copy with its own custom data; the shared data stays shared.</summary>
@@ -54,8 +53,8 @@ public sealed class HitData
     public bool m_blockable = true, m_dodgeable = true;
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float m_slash, m_frost, m_spirit;
+        public float GetTotalDamage() => m_slash + m_frost + m_spirit;
     }
 }
 
@@ -117,8 +116,8 @@ public sealed class Inventory
         }
         Changed(true, true);
     }
-    public Action m_onChanged;
-    void Changed(bool save, bool updateUI) => m_onChanged?.Invoke();
+    /// <summary>Tells the save and the UI that the inventory changed; the stand-in has neither.</summary>
+    void Changed(bool save, bool updateUI) { }
 }
 
 public class Character : MonoBehaviour
@@ -151,7 +150,7 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        m_rightItem = item; item.m_equipped = true;
+        m_rightItem = item;
         if (triggerEquipEffects && item.m_shared.m_equipStatusEffect) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
         return true;
     }
@@ -352,7 +351,7 @@ public static class Game
         EndSession();
         ZDOMan.instance = new ZDOMan(); ZRoutedRpc.instance = new ZRoutedRpc(); WorldGenerator.instance = new WorldGenerator(worldId);
         s_session = new GameObject("_NetScene");
-        var net = s_session.AddComponent<ZNet>(); net.m_isServer = true; net.m_world = new World { m_uid = worldId, m_name = "World" + worldId };
+        var net = s_session.AddComponent<ZNet>(); net.m_isServer = true; net.m_world = new World { m_uid = worldId };
         s_session.AddComponent<ZNetScene>(); s_session.AddComponent<ZoneSystem>(); s_session.AddComponent<InventoryGui>();
     }
     public static void EndSession()

@@ -27,16 +27,15 @@ namespace Jotunn.Entities
     public sealed class CustomItem
     {
         public GameObject ItemPrefab { get; }
-        public ItemDrop ItemDrop { get; }
         public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
         {
             var vanilla = Managers.PrefabManager.Instance.GetPrefab(basePrefabName) ?? throw new InvalidOperationException("No vanilla prefab " + basePrefabName);
             ItemPrefab = UnityEngine.Object.Instantiate(vanilla, Managers.PrefabManager.Container);
             ItemPrefab.name = name;
-            ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
-            ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
-            ItemDrop.m_itemData.m_shared.m_name = itemConfig.Name;
-            ItemDrop.m_itemData.m_shared.m_description = itemConfig.Description;
+            var item = ItemPrefab.GetComponent<ItemDrop>().m_itemData;
+            item.m_dropPrefab = ItemPrefab;
+            item.m_shared.m_name = itemConfig.Name;
+            item.m_shared.m_description = itemConfig.Description;
         }
     }
     public sealed class CustomStatusEffect { public StatusEffect StatusEffect { get; } public CustomStatusEffect(StatusEffect statusEffect, bool fixReference) { StatusEffect = statusEffect; } }

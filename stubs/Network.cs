@@ -42,7 +42,6 @@ public sealed class ZDO
     public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZNet.GetUID();
     public int GetPrefab() => m_prefab;
@@ -116,7 +115,7 @@ public sealed class ZNetPeer
     public bool IsReady() => m_ready;
 }
 
-public sealed class World { public long m_uid; public string m_name; }
+public sealed class World { public long m_uid; }
 
 public sealed class ZNet : MonoBehaviour
 {

@@ -16,13 +16,7 @@ namespace UnityEngine
         internal bool m_destroyed;
         public virtual string name { get => m_name; set => m_name = value; }
         public static implicit operator bool(Object o) => o is not null && !o.m_destroyed;
-        public override string ToString() => name;
-        public static T Instantiate<T>(T original, Transform parent = null) where T : Object => original switch
-        {
-            GameObject go => (T)(Object)Engine.Copy(go, parent, true),
-            Component c => (T)(Object)Engine.Copy(c.gameObject, parent, true).GetComponent(c.GetType()),
-            _ => (T)((Object)original).MemberwiseClone(),
-        };
+        public static GameObject Instantiate(GameObject original, Transform parent = null) => Engine.Copy(original, parent, true);
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
             var copy = Engine.Copy(original, null, false);
@@ -72,15 +66,13 @@ namespace UnityEngine
             var was = activeInHierarchy; m_active = value;
             if (!was && activeInHierarchy) Engine.Awaken(this);
         }
-        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Type type)
+        public T AddComponent<T>() where T : Component
         {
-            var c = (Component)Activator.CreateInstance(type);
+            var c = Activator.CreateInstance<T>();
             c.m_gameObject = this; m_components.Add(c);
             if (activeInHierarchy && c is MonoBehaviour mb) Engine.Awake(mb);
             return c;
         }
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -147,7 +139,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
         public Transform parent => m_parent;
         public Vector3 position { get => TransformPoint(Vector3.zero); set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value); }
-        public Quaternion rotation => m_parent == null ? localRotation : m_parent.rotation * localRotation;
         public Vector3 TransformPoint(Vector3 point)
         {
             var p = localRotation * Vector3.Scale(localScale, point) + localPosition;
@@ -269,7 +260,6 @@ namespace UnityEngine
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
@@ -404,8 +394,7 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, name = texture.name };
     }
 
     /// <summary>A bundle is whatever the stand-in holds registered for a path, as the engine's editor would have built it.</summary>
@@ -429,7 +418,7 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
     public class MeshFilter : Component { public Mesh sharedMesh; }
-    public class Collider : Component { public bool enabled = true; }
+    public class Collider : Component { }
     public class MeshCollider : Collider { public Mesh sharedMesh; }
     public class Rigidbody : Component { }
     public class LODGroup : Component { }
@@ -462,7 +451,6 @@ namespace UnityEngine
         {
             public bool enabled = true, useMeshMaterialIndex;
             public ParticleSystemShapeType shapeType;
-            public Mesh mesh;
             public MeshRenderer meshRenderer;
             public int meshMaterialIndex;
         }
