@@ -27,7 +27,7 @@ Engine.Run(1f);
 Console.WriteLine("Shown: " + (player.m_messages.Count > 0 ? string.Join(" | ", player.m_messages) : "nothing"));
 Console.WriteLine("Effects: " + (player.GetSEMan().m_statusEffects.Count > 0 ? string.Join(", ", player.GetSEMan().m_statusEffects.Select(e => e.m_name)) : "none"));
 Console.WriteLine("Dead: " + (player.IsDead() ? "yes" : "no"));
-foreach (var item in player.GetInventory().GetAllItems().Where(item => item.m_dropPrefab && item.m_dropPrefab.name == Plugin.Sword))
+foreach (var item in player.GetInventory().GetAllItems().Where(Plugin.IsSword))
     Console.WriteLine($"Inventory: {item.m_shared.m_name}, claim token {item.m_customData["fm_claim_token"]}, world {item.m_customData["fm_world"]}");
 Game.EndSession();
 return 0;

@@ -7,7 +7,7 @@ namespace Frostmourne.Tests;
 
 public class ProvenanceTests
 {
-    static ItemDrop.ItemData Copy(string token = null, string world = "5")
+    internal static ItemDrop.ItemData Copy(string token = null, string world = "5")
     {
         var item = Plugin.SwordPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
         if (token != null) { item.m_customData["fm_claim_token"] = token; item.m_customData["fm_world"] = world; }

@@ -12,8 +12,7 @@ public class UpgradeTests
     {
         Host.Server();
         var player = Game.SpawnPlayer(Vector3.zero, 350);
-        var sword = Plugin.SwordPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        sword.m_customData["fm_claim_token"] = Guid.NewGuid().ToString("N"); sword.m_customData["fm_world"] = "1";
+        var sword = ProvenanceTests.Copy(Guid.NewGuid().ToString("N"));
         player.GetInventory().AddItem(sword);
         foreach (var (name, amount) in new[] { ("CrownJewel", jewels), ("Gold", gold), ("FlametalNew", flametal) }) player.GetInventory().AddItem(PrefabManager.Instance.GetPrefab(name), amount);
         return (player, sword);
