@@ -65,8 +65,9 @@ public sealed class Plugin : BaseUnityPlugin
         Upgrades.Register();
 
         // Kept inactive while components are added so their Awake does not run on the template;
-        // activated only once it is registered.
-        var prefab = new GameObject(Pedestal); prefab.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(prefab);
+        // activated only once it is registered, inside an inactive holder so it never wakes itself.
+        var holder = new GameObject("FM_Prefabs"); holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(holder);
+        var prefab = new GameObject(Pedestal); prefab.SetActive(false); prefab.transform.SetParent(holder.transform, false);
         prefab.layer = LayerMask.NameToLayer("piece");
         var zoneIdentity = prefab.AddComponent<ZNetView>();
         // Persistent and distant so the placed pedestal is saved and stays loaded beyond normal

@@ -63,11 +63,7 @@ namespace Jotunn.Managers
         }
         public GameObject GetPrefab(string name) => ZNetScene.s_namedPrefabs.TryGetValue(name.GetStableHashCode(), out var prefab) && prefab ? prefab : null;
         /// <summary>Registers a network prefab with the game's scene, so instances spawn for its ZDOs.</summary>
-        public void AddPrefab(CustomPrefab customPrefab)
-        {
-            customPrefab.Prefab.transform.SetParent(Container, false);
-            ZNetScene.s_namedPrefabs[customPrefab.Prefab.name.GetStableHashCode()] = customPrefab.Prefab;
-        }
+        public void AddPrefab(CustomPrefab customPrefab) => ZNetScene.s_namedPrefabs[customPrefab.Prefab.name.GetStableHashCode()] = customPrefab.Prefab;
     }
 
     public sealed class ItemManager

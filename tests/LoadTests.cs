@@ -24,6 +24,7 @@ public class LoadTests
 
         var pedestal = PrefabManager.Instance.GetPrefab(Plugin.Pedestal);
         Assert.True(pedestal.GetComponent<ZNetView>().m_persistent);
+        Assert.True(pedestal.activeSelf && !pedestal.activeInHierarchy);
         Assert.NotNull(pedestal.GetComponent<Pedestal>());
         Assert.NotNull(pedestal.transform.Find("FM_CarvedPedestal"));
         Assert.NotNull(pedestal.transform.Find("blade/FM_CustomModel"));
