@@ -25,7 +25,7 @@ internal sealed class Authority {
     // The generator is seeded from the world id, so the same world always samples the same
     // candidate positions.
     if(journal==null){ World world=ZNet.instance.GetWorld(); if(world==null)return; worldId=world.m_uid; try{journal=new Journal(worldId);}catch{faulted=true;throw;} random=new System.Random(unchecked((int)(worldId^(worldId>>32))));}
-    if(!ready){ if(!ZDOMan.instance.GetAllZDOsWithPrefabIterative("FM_Pedestal",scan,ref scanIndex))return;
+    if(!ready){ if(!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Plugin.Pedestal,scan,ref scanIndex))return;
       HashSet<ZDOID>ids=new HashSet<ZDOID>();
       foreach(ZDO z in scan) if(ids.Add(z.m_uid)){
         Vector3 pos=z.GetPosition();
@@ -41,7 +41,7 @@ internal sealed class Authority {
       // Up to 250 samples per tick keeps the search from stalling a frame; the search resumes on
       // later ticks until land is found.
       if(!journal.Located){ for(int i=0;i<250;i++){ float x=(float)(random.NextDouble()*20000-10000),z=(float)(random.NextDouble()*20000-10000); attempts++; Vector3 p=new Vector3(x,0,z); if(ValidGround(ref p)){journal.Position=p;journal.Located=true;PersistJournal();break;}} if(!journal.Located){ if(attempts%10000==0)Plugin.Log("Still searching for valid Deep North land after "+attempts+" samples."); return;}}
-      pedestal=ZDOMan.instance.CreateNewZDO(journal.Position,"FM_Pedestal".GetStableHashCode()); pedestal.SetPrefab("FM_Pedestal".GetStableHashCode()); pedestal.Persistent=true; pedestal.SetType(ZDO.ObjectType.Default); pedestal.SetRotation(Quaternion.identity); Plugin.Log("Unique pedestal registered at "+journal.Position);
+      pedestal=ZDOMan.instance.CreateNewZDO(journal.Position,Plugin.Pedestal.GetStableHashCode()); pedestal.SetPrefab(Plugin.Pedestal.GetStableHashCode()); pedestal.Persistent=true; pedestal.SetType(ZDO.ObjectType.Default); pedestal.SetRotation(Quaternion.identity); Plugin.Log("Unique pedestal registered at "+journal.Position);
     }
     // Restores the global key from the journal when the journal says the blade is issued.
     if(journal.Issued && !ZoneSystem.instance.GetGlobalKey(ClaimKey)) ZoneSystem.instance.SetGlobalKey(ClaimKey);

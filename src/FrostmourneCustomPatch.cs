@@ -364,7 +364,7 @@ namespace FrostmourneMod
     internal static class SpeedEventPatch { static void Postfix(Animator ___m_animator){ AttackSpeedPatch.Forget(___m_animator);} }
     [HarmonyPatch(typeof(ObjectDB), "UpdateRegisters")]
     internal static class NoRecipePatch
-    { static void Postfix(ObjectDB __instance){ __instance.m_recipes.RemoveAll(recipe=>recipe && recipe.m_item && recipe.m_item.name=="FM_Frostmourne" && !Upgrades.IsRecipe(recipe)); } }
+    { static void Postfix(ObjectDB __instance){ __instance.m_recipes.RemoveAll(recipe=>recipe && recipe.m_item && recipe.m_item.name==Plugin.Sword && !Upgrades.IsRecipe(recipe)); } }
     /// <summary>
     /// Refuses to add Frostmourne to an inventory unless it carries a well-formed
     /// claim token and world id.
@@ -394,8 +394,8 @@ namespace FrostmourneMod
             foreach (var arg in __args)
             {
                 if (arg is ItemDrop.ItemData item && Plugin.IsSword(item)) { isFrostmourne=true; data=item.m_customData; }
-                else if (arg is GameObject go && go.name=="FM_Frostmourne") { isFrostmourne=true; data=go.GetComponent<ItemDrop>()?.m_itemData.m_customData; }
-                else if (arg is string id && id=="FM_Frostmourne") isFrostmourne=true;
+                else if (arg is GameObject go && go.name==Plugin.Sword) { isFrostmourne=true; data=go.GetComponent<ItemDrop>()?.m_itemData.m_customData; }
+                else if (arg is string id && id==Plugin.Sword) isFrostmourne=true;
                 else if (arg is Dictionary<string,string> dictionary) data=dictionary;
             }
             return !isFrostmourne || Valid(data);
@@ -425,10 +425,10 @@ namespace FrostmourneMod
         private GameObject blade; private ZNetView view;
         void Awake(){ blade = transform.Find("blade")?.gameObject; view = GetComponent<ZNetView>(); }
         void Update()
-        { Authority.RejectExtraPedestal(view); if (blade && ZoneSystem.instance) blade.SetActive(!ZoneSystem.instance.GetGlobalKey("fm_blade_claimed")); }
+        { Authority.RejectExtraPedestal(view); if (blade && ZoneSystem.instance) blade.SetActive(!ZoneSystem.instance.GetGlobalKey(Authority.ClaimKey)); }
         public string GetHoverName() { return "Frostmourne Pedestal"; } public float GetHoverOffset() { return 1.5f; }
         public string GetHoverText()
-        { return ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey("fm_blade_claimed") ? "Frostmourne Pedestal\nThe blade has been claimed." : "Frostmourne Pedestal\n[<color=yellow><b>$KEY_Use</b></color>] Pull Frostmourne"; }
+        { return ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(Authority.ClaimKey) ? "Frostmourne Pedestal\nThe blade has been claimed." : "Frostmourne Pedestal\n[<color=yellow><b>$KEY_Use</b></color>] Pull Frostmourne"; }
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
             // Only the local player's own press counts; the claim itself is decided by the

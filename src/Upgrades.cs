@@ -84,7 +84,7 @@ internal static class Upgrades
         recipe.name = RecipeName;
         recipe.m_item = Plugin.SwordPrefab.GetComponent<ItemDrop>();
         recipe.m_amount = 1; recipe.m_enabled = true; recipe.m_noCraftOnlyUpgrade = true;
-        recipe.m_craftingStation = blackForge; recipe.m_repairStation = blackForge; recipe.m_minStationLevel = 6;
+        recipe.m_craftingStation = blackForge; recipe.m_repairStation = blackForge; recipe.m_minStationLevel = BlackForgeLevel;
         // First-upgrade amounts; higher levels scale via UpgradeRules.Cost through the GetAmount
         // patch.
         recipe.m_resources = new[] { Requirement(materialDrop, 2, true), Requirement(gold, 10), Requirement(flametal, 20) };
