@@ -95,7 +95,7 @@ namespace FrostmourneMod
 
             // Redirect Mistwalker's mesh-shaped particle systems to the new model and
             // copy one of them as extra blade mist.
-            int panels = 0;
+            int particleSystems = 0;
             ParticleSystem source = null;
             foreach (var particle in weapon.GetComponentsInChildren<ParticleSystem>(true))
             {
@@ -110,7 +110,7 @@ namespace FrostmourneMod
                     shape.meshMaterialIndex = 0;
                 }
                 // This counts every particle system, not only those redirected to mesh emission.
-                panels++;
+                particleSystems++;
             }
             // If no mesh-shaped emitter sits under "attach", use any particle system under attach
             // as the mist template.
@@ -177,9 +177,9 @@ namespace FrostmourneMod
                 }
                 extra.SetActive(true);
             }
-            foreach (var hover in weapon.GetComponentsInChildren<Demister>(true)) Object.DestroyImmediate(hover);
+            foreach (var demister in weapon.GetComponentsInChildren<Demister>(true)) Object.DestroyImmediate(demister);
             shared.m_icons = new[] { MakeIcon(model) };
-            Plugin.Log("Custom Frostmourne mesh loaded (" + model.vertexCount + " vertices); retained " + panels + " Mistwalker particle systems.");
+            Plugin.Log("Custom Frostmourne mesh loaded (" + model.vertexCount + " vertices); retained " + particleSystems + " Mistwalker particle systems.");
         }
 
         private static Material CreateMaterial(Material donor, int index)
@@ -305,7 +305,7 @@ namespace FrostmourneMod
         /// A journal file must have exactly 8 lines starting with "FM1". A missing file leaves the
         /// defaults; a malformed one throws instead of being silently reset.
         /// </summary>
-        internal Journal(long world) { string dir=Path.Combine(Paths.ConfigPath,"FrostmourneWorlds"); Directory.CreateDirectory(dir); path=Path.Combine(dir,world.ToString(System.Globalization.CultureInfo.InvariantCulture)+".journal"); if(!File.Exists(path))return; var l=File.ReadAllLines(path); if(l.Length!=8||l[0]!="FM1") throw new System.IO.InvalidDataException("Invalid Frostmourne journal: "+path); Located=bool.Parse(l[1]);Position=new Vector3(Parse(l[2]),Parse(l[3]),Parse(l[4]));Issued=bool.Parse(l[5]);PlayerId=long.Parse(l[6],System.Globalization.CultureInfo.InvariantCulture);Token=l[7];
+        internal Journal(long world) { string dir=Path.Combine(Paths.ConfigPath,"FrostmourneWorlds"); Directory.CreateDirectory(dir); path=Path.Combine(dir,world.ToString(System.Globalization.CultureInfo.InvariantCulture)+".journal"); if(!File.Exists(path))return; var lines=File.ReadAllLines(path); if(lines.Length!=8||lines[0]!="FM1") throw new System.IO.InvalidDataException("Invalid Frostmourne journal: "+path); Located=bool.Parse(lines[1]);Position=new Vector3(Parse(lines[2]),Parse(lines[3]),Parse(lines[4]));Issued=bool.Parse(lines[5]);PlayerId=long.Parse(lines[6],System.Globalization.CultureInfo.InvariantCulture);Token=lines[7];
             if (float.IsNaN(Position.x) || float.IsInfinity(Position.x) || float.IsNaN(Position.y) || float.IsInfinity(Position.y) || float.IsNaN(Position.z) || float.IsInfinity(Position.z)) throw new System.IO.InvalidDataException("Invalid pedestal position.");
             // A token is only required while Issued is true, and then it must be a 32-digit hex
             // GUID ("N" format).
@@ -315,7 +315,7 @@ namespace FrostmourneMod
         /// .bak, so a crash never leaves a half-written journal. Floats use "R" so they read back
         /// exactly.
         /// </summary>
-        private static float Parse(string text){return float.Parse(text,System.Globalization.CultureInfo.InvariantCulture);} internal void Save(){string[]l={"FM1",Located.ToString(),Position.x.ToString("R",System.Globalization.CultureInfo.InvariantCulture),Position.y.ToString("R",System.Globalization.CultureInfo.InvariantCulture),Position.z.ToString("R",System.Globalization.CultureInfo.InvariantCulture),Issued.ToString(),PlayerId.ToString(System.Globalization.CultureInfo.InvariantCulture),Token};string tmp=path+".tmp";using(var stream=new FileStream(tmp,FileMode.Create,FileAccess.Write,FileShare.None)){using(var writer=new StreamWriter(stream,Encoding.UTF8,1024,true)){foreach(string s in l)writer.WriteLine(s);writer.Flush();}stream.Flush(true);}if(File.Exists(path)){File.Replace(tmp,path,path+".bak");}else{File.Move(tmp,path);}}
+        private static float Parse(string text){return float.Parse(text,System.Globalization.CultureInfo.InvariantCulture);} internal void Save(){string[]lines={"FM1",Located.ToString(),Position.x.ToString("R",System.Globalization.CultureInfo.InvariantCulture),Position.y.ToString("R",System.Globalization.CultureInfo.InvariantCulture),Position.z.ToString("R",System.Globalization.CultureInfo.InvariantCulture),Issued.ToString(),PlayerId.ToString(System.Globalization.CultureInfo.InvariantCulture),Token};string tmp=path+".tmp";using(var stream=new FileStream(tmp,FileMode.Create,FileAccess.Write,FileShare.None)){using(var writer=new StreamWriter(stream,Encoding.UTF8,1024,true)){foreach(string s in lines)writer.WriteLine(s);writer.Flush();}stream.Flush(true);}if(File.Exists(path)){File.Replace(tmp,path,path+".bak");}else{File.Move(tmp,path);}}
     }
     /// <summary>
     /// Runs the Animator 1.25x faster while the local player attacks with the sword,

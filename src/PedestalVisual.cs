@@ -12,7 +12,7 @@ internal static class PedestalVisual
     internal const float Top = 0.68f;
     internal static void Build(GameObject root)
     {
-        Material shader = null;
+        Material donor = null;
         // The first of these prefabs with a material supplies the shader, so the pedestal looks
         // lit like the installed game's stone.
         foreach (var name in new[] { "stone_floor_2x2", "stone_wall_2x1", "stone_wall_4x2", "stone_floor" })
@@ -20,12 +20,12 @@ internal static class PedestalVisual
             var prefab = PrefabManager.Instance.GetPrefab(name);
             if (prefab && prefab.GetComponentInChildren<MeshRenderer>(true) is { } renderer && renderer && renderer.sharedMaterial)
             {
-                shader = renderer.sharedMaterial;
+                donor = renderer.sharedMaterial;
                 break;
             }
         }
         // Falls back to the sword's own model material when none of the stone prefabs yielded one.
-        if (!shader) shader = Plugin.SwordPrefab.transform.Find("attach/FM_CustomModel").GetComponent<MeshRenderer>().sharedMaterial;
+        if (!donor) donor = Plugin.SwordPrefab.transform.Find("attach/FM_CustomModel").GetComponent<MeshRenderer>().sharedMaterial;
 
         var child = new GameObject("FM_CarvedPedestal");
         child.transform.SetParent(root.transform, false);
@@ -43,7 +43,7 @@ internal static class PedestalVisual
         var materials = new Material[3];
         for (var i = 0; i < 3; i++)
         {
-            var material = new Material(shader) { name = "FM_Pedestal_" + i };
+            var material = new Material(donor) { name = "FM_Pedestal_" + i };
             // Index 0 is stone, 1 is carving, 2 is glow, matching the submesh names passed to
             // LoadMesh.
             var color = i == 0 ? new Color(.55f, .61f, .67f) : i == 1 ? new Color(.10f, .13f, .17f) : new Color(.15f, .70f, 1f);
@@ -80,6 +80,6 @@ internal static class PedestalVisual
         blade.transform.localPosition = new Vector3(0f, Top + lowestLocalPoint - 0.25f, 0f);
         // Blade colliders are removed so only the pedestal's mesh collider blocks players.
         foreach (var collider in blade.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(collider);
-        Plugin.Log($"Carved pedestal created using installed-game shader {shader.shader.name}; blade embedded 0.25m into its socket.");
+        Plugin.Log($"Carved pedestal created using installed-game shader {donor.shader.name}; blade embedded 0.25m into its socket.");
     }
 }

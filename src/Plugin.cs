@@ -69,11 +69,11 @@ public sealed class Plugin : BaseUnityPlugin
         var holder = new GameObject("FM_Prefabs"); holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(holder);
         var prefab = new GameObject(Pedestal); prefab.SetActive(false); prefab.transform.SetParent(holder.transform, false);
         prefab.layer = LayerMask.NameToLayer("piece");
-        var zoneIdentity = prefab.AddComponent<ZNetView>();
+        var view = prefab.AddComponent<ZNetView>();
         // Persistent and distant so the placed pedestal is saved and stays loaded beyond normal
         // view range.
-        zoneIdentity.m_persistent = true;
-        zoneIdentity.m_distant = true;
+        view.m_persistent = true;
+        view.m_distant = true;
         PedestalVisual.Build(prefab);
         prefab.AddComponent<Pedestal>();
         PrefabManager.Instance.AddPrefab(new CustomPrefab(prefab, false));
@@ -96,19 +96,19 @@ public sealed class Plugin : BaseUnityPlugin
                 var attach = SwordPrefab.transform.Find("attach");
                 // Named transform to copy rotation and scale from the built-in model so the bundle
                 // model lines up with it.
-                var transform = attach ? attach.Find("FM_CustomModel") : null;
+                var builtInModel = attach ? attach.Find("FM_CustomModel") : null;
                 var proxy = UnityEngine.Object.Instantiate(visual, attach ? attach : SwordPrefab.transform);
                 proxy.name = "FM_BundleModel";
                 proxy.transform.localPosition = Vector3.zero;
-                proxy.transform.localRotation = transform ? transform.localRotation : Quaternion.identity;
-                proxy.transform.localScale = transform ? transform.localScale : Vector3.one;
+                proxy.transform.localRotation = builtInModel ? builtInModel.localRotation : Quaternion.identity;
+                proxy.transform.localScale = builtInModel ? builtInModel.localScale : Vector3.one;
                 // Scripts, colliders and rigidbodies from the bundle are stripped so the visual
                 // cannot act on its own or push the item.
                 foreach (var behavior in proxy.GetComponentsInChildren<MonoBehaviour>(true)) UnityEngine.Object.DestroyImmediate(behavior);
                 foreach (var collider in proxy.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(collider);
                 foreach (var body in proxy.GetComponentsInChildren<Rigidbody>(true)) UnityEngine.Object.DestroyImmediate(body);
-                if (transform)
-                    foreach (var renderer in transform.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
+                if (builtInModel)
+                    foreach (var renderer in builtInModel.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
             }
             var icon = bundle.LoadAsset<Sprite>("FM_Icon");
             if (icon) shared.m_icons = new[] { icon };

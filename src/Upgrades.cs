@@ -36,8 +36,8 @@ internal static class UpgradeRules
     /// </summary>
     internal static float DamageMultiplier(int level) => 1f + .2f * Math.Max(0, level - 1);
 
-    internal static bool StationAllowed(int targetLevel, bool atBlackForge, int stationLevel, bool atPotential)
-        => targetLevel switch { < 2 => false, <= 4 => atBlackForge && stationLevel >= Upgrades.BlackForgeLevel, _ => atPotential };
+    internal static bool StationAllowed(int targetLevel, bool atBlackForge, int stationLevel, bool atUpgradeStation)
+        => targetLevel switch { < 2 => false, <= 4 => atBlackForge && stationLevel >= Upgrades.BlackForgeLevel, _ => atUpgradeStation };
 }
 
 internal static class Upgrades
@@ -50,14 +50,14 @@ internal static class Upgrades
     /// leaves every other recipe at game cost.
     /// </summary>
     static readonly Dictionary<Piece.Requirement, int> costs = new Dictionary<Piece.Requirement, int>();
-    static CraftingStation blackForge, potential;
+    static CraftingStation blackForge, upgradeStation;
 
     internal static bool IsRecipe(Recipe recipe) => recipe && recipe.name == RecipeName && recipe.m_item && recipe.m_item.name == Plugin.Sword;
 
     internal static void Register()
     {
         blackForge = PrefabManager.Instance.GetPrefab("blackforge").GetComponent<CraftingStation>();
-        potential = PrefabManager.Instance.GetPrefab("UpgradeStation").GetComponent<CraftingStation>();
+        upgradeStation = PrefabManager.Instance.GetPrefab("UpgradeStation").GetComponent<CraftingStation>();
         var gold = Resource("Gold");
         var flametal = Resource("FlametalNew");
         var crownJewel = Resource("CrownJewel");
@@ -99,11 +99,11 @@ internal static class Upgrades
         return prefab.GetComponent<ItemDrop>();
     }
 
-    static Piece.Requirement Requirement(ItemDrop item, int amount, bool potentialResource = false)
+    static Piece.Requirement Requirement(ItemDrop item, int amount, bool upgraderResource = false)
     {
         // m_amount 0 and the per-level amount are only the base; the real amount comes from the
         // costs table.
-        var requirement = new Piece.Requirement { m_resItem = item, m_amount = 0, m_amountPerLevel = amount, m_upgraderResource = potentialResource, m_recover = false };
+        var requirement = new Piece.Requirement { m_resItem = item, m_amount = 0, m_amountPerLevel = amount, m_upgraderResource = upgraderResource, m_recover = false };
         costs[requirement] = amount;
         return requirement;
     }
@@ -122,13 +122,13 @@ internal static class Upgrades
         if (!station || targetLevel < 2) return false;
         // Stations are matched by m_name, so a placed copy of either station counts as the same
         // one.
-        return UpgradeRules.StationAllowed(targetLevel, station.m_name == blackForge.m_name, station.GetLevel(true), station.m_upgrader && station.m_name == potential.m_name);
+        return UpgradeRules.StationAllowed(targetLevel, station.m_name == blackForge.m_name, station.GetLevel(true), station.m_upgrader && station.m_name == upgradeStation.m_name);
     }
 
     internal static bool BrowsingStation(Player player)
     {
         var station = player.GetCurrentCraftingStation();
-        return station && (station.m_name == blackForge.m_name || station.m_upgrader && station.m_name == potential.m_name);
+        return station && (station.m_name == blackForge.m_name || station.m_upgrader && station.m_name == upgradeStation.m_name);
     }
 
     internal static void PrepareForStation(Player player)
@@ -232,7 +232,7 @@ static class ImproveExistingSwordPatch
 }
 
 [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.UpdateRecipe))]
-static class PotentialTextPatch
+static class UpgradeStationTextPatch
 {
     static readonly FieldInfo Selected = AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe");
     static readonly FieldInfo CraftType = AccessTools.Field(typeof(InventoryGui), "m_itemCraftType");
