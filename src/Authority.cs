@@ -94,7 +94,7 @@ internal sealed class Authority {
     string kind=package.ReadString(), raw=package.ReadString(); long world=package.ReadLong(); ZDOID id=package.ReadZDOID();
     if(kind=="message"){p.Message(MessageHud.MessageType.Center,raw);return;}
   if(kind=="unworthy"){Punish(p);return;}
-  Guid t; if(!Guid.TryParseExact(raw,"N",out t))return;
+  if(!Guid.TryParseExact(raw,"N",out _))return;
   // Health and inventory are checked again on the client because the server reads health from the
   // player ZDO and cannot see inventory space.
   if(kind=="offer"){ if(!Eligible(p.GetHealth())) { Punish(p); return; } if(p.IsDead()||!p.GetInventory().HaveEmptySlot()){ p.Message(MessageHud.MessageType.Center,"Make room in your inventory before pulling Frostmourne."); return;} pendingOffer=raw; ZPackage commit=new ZPackage(); commit.Write(id); commit.Write(raw); Plugin.Instance.StartCoroutine(CommitAfterDelay(commit)); return;}

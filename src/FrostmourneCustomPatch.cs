@@ -69,10 +69,9 @@ namespace FrostmourneMod
             // Pick whichever end of that axis lies farther from the attach origin; its signed
             // value gives both the blade direction and its length. For example, min -0.1 and max
             // 1.2 on Y gives a length of 1.2 pointing along +Y.
-            float sign = Mathf.Abs(bounds.max[axis]) > Mathf.Abs(bounds.min[axis]) ? bounds.max[axis] : bounds.min[axis];
-            float measuredLength = sign;
+            float measuredLength = Mathf.Abs(bounds.max[axis]) > Mathf.Abs(bounds.min[axis]) ? bounds.max[axis] : bounds.min[axis];
             var localAxis = Vector3.zero;
-            localAxis[axis] = sign < 0 ? -1 : 1;
+            localAxis[axis] = measuredLength < 0 ? -1 : 1;
             // If no usable renderer was found under "attach", the bounds stay empty and would
             // measure zero, so fall back to forward at the model's own length.
             if (!boundsStarted)
@@ -309,7 +308,7 @@ namespace FrostmourneMod
             if (float.IsNaN(Position.x) || float.IsInfinity(Position.x) || float.IsNaN(Position.y) || float.IsInfinity(Position.y) || float.IsNaN(Position.z) || float.IsInfinity(Position.z)) throw new System.IO.InvalidDataException("Invalid pedestal position.");
             // A token is only required while Issued is true, and then it must be a 32-digit hex
             // GUID ("N" format).
-            Guid parsed; if (Issued && !Guid.TryParseExact(Token, "N", out parsed)) throw new System.IO.InvalidDataException("Invalid claim token."); }
+            if (Issued && !Guid.TryParseExact(Token, "N", out _)) throw new System.IO.InvalidDataException("Invalid claim token."); }
         /// <summary>
         /// Write to a .tmp file and flush it to disk, then swap it in with File.Replace, keeping a
         /// .bak, so a crash never leaves a half-written journal. Floats use "R" so they read back
@@ -382,7 +381,7 @@ namespace FrostmourneMod
         /// values are not checked against the journal here.
         /// </summary>
         internal static bool Valid(Dictionary<string,string> data)
-        { return data != null && data.TryGetValue("fm_claim_token", out var token) && Guid.TryParseExact(token, "N", out var parsedToken) && data.TryGetValue("fm_world", out var world) && long.TryParse(world, out var parsedWorld); }
+        { return data != null && data.TryGetValue("fm_claim_token", out var token) && Guid.TryParseExact(token, "N", out _) && data.TryGetValue("fm_world", out var world) && long.TryParse(world, out _); }
         /// <summary>
         /// Checks every AddItem overload, which identify the item by ItemData, prefab or name. A
         /// name-only call carries no data, so it is refused unless a dictionary argument is also
